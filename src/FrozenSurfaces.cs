@@ -42,7 +42,7 @@ internal static class FrozenSurfaces
 		if (_patched || _problem != null)
 			return _problem;
 
-		Type type = Plugin.ModType("ExampleMods.Seasonality", "Seasonality.FrozenZones", true);
+		Type type = Plugin.ModType("RustyMods.Seasonality", "Seasonality.FrozenZones", true);
 		var awake = type == null ? null : AccessTools.DeclaredMethod(type, "Awake", Type.EmptyTypes);
 		var destroy = type == null ? null : AccessTools.DeclaredMethod(type, "OnDestroy", Type.EmptyTypes);
 		FieldInfo surfaceField = Plugin.FieldOrNull(type, "m_surfaceCollider");

@@ -6,6 +6,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
+using static BepInEx.BepInDependency;
 using Object = UnityEngine.Object;
 
 namespace ValPerfPatcher;
@@ -32,7 +33,7 @@ namespace ValPerfPatcher;
 [BepInDependency("goldenrevolver.quick_stack_store", DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
-    public const string Guid = "valheimmods.ValPerfPatcher";
+    public const string Guid = "braterix.ValPerfPatcher";
     public const string Name = "ValPerfPatcher";
     public const string Version = "1.0.32";
 

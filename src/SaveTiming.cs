@@ -14,7 +14,7 @@ public static class SaveTiming
     /// UnpatchSelf removes only the patches made under this id, so patches made by other code on
     /// the same methods stay in place.
     /// </summary>
-    public const string HarmonyId = "valheimmods.ValPerfPatcher.SaveTiming";
+    public const string HarmonyId = "braterix.ValPerfPatcher.SaveTiming";
 
     private static Harmony _harmony;
     private static List<string> _missing;
@@ -187,7 +187,7 @@ public static class SaveTiming
 
     private static void Unpatch()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(HarmonyId);
         _harmony = null;
         _stats.Clear();
     }
