@@ -1,0 +1,4 @@
+// Stand-in for the game's humanoid creatures (Humanoid).
+public class Humanoid : Character
+{
+}

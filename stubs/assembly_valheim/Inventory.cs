@@ -1,0 +1,4 @@
+// Stand-in for the game's inventory (Inventory).
+public class Inventory
+{
+}

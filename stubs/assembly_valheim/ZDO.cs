@@ -1,0 +1,4 @@
+// Stand-in for the game's network data object (ZDO).
+public class ZDO
+{
+}

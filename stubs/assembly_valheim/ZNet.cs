@@ -1,0 +1,7 @@
+// Stand-in for the game's network session (ZNet).
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+}

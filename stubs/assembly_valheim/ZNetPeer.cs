@@ -1,0 +1,4 @@
+// Stand-in for the game's network peer (ZNetPeer).
+public class ZNetPeer
+{
+}
