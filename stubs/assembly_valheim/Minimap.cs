@@ -1,7 +1,66 @@
-// Stand-in for the game's map (Minimap).
+// Stand-in for the game's map (Minimap): what the player explored and the pins, saved with the character.
+using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
+
+    public int m_textureSize = 256;
+    public BitArray m_explored;
+    public BitArray m_exploredOthers;
+    public List<PinData> m_pins = new List<PinData>();
+
+    public enum PinType
+    {
+        Icon0,
+        Player,
+    }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public string m_author = "";
+    }
+
+    void Awake()
+    {
+        instance = this;
+        m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public byte[] GetMapData()
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(8);
+        ZPackage inner = new ZPackage();
+        inner.Write(m_textureSize);
+        for (int i = 0; i < m_explored.Length; i++) inner.Write(m_explored[i]);
+        for (int i = 0; i < m_exploredOthers.Length; i++) inner.Write(m_exploredOthers[i]);
+        int count = 0;
+        foreach (PinData pin in m_pins)
+            if (pin.m_save) count++;
+        inner.Write(count);
+        foreach (PinData pin in m_pins)
+        {
+            if (!pin.m_save) continue;
+            inner.Write(pin.m_name);
+            inner.Write(pin.m_pos);
+            inner.Write((int)pin.m_type);
+            inner.Write(pin.m_checked);
+            inner.Write(pin.m_ownerID);
+            inner.Write(pin.m_author.ToString());
+        }
+        inner.Write(ZNet.instance != null && ZNet.instance.IsReferencePositionPublic());
+        pkg.WriteCompressed(inner);
+        return pkg.GetArray();
+    }
 }
