@@ -152,4 +152,19 @@ internal static partial class FloatingSyncDeadbandFix
 		_skipped = _sent = 0;
 		_nextReport = Time.time + 60;
 	}
+
+	// Floating crates, logs and dropped items. Creatures, projectiles, ships, carts and fish, and a
+	// sync without a view (the prefix reads it unchecked), are left to the original.
+	private static bool IsFloater(ZSyncTransform sync)
+	{
+		// Decided once per component, at its first sync.
+		if (!Floaters.TryGetValue(sync, out object cached))
+		{
+			cached = _nview(sync) != null && _character(sync) == null && _projectile(sync) == null
+				&& sync.GetComponent<Floating>() != null && sync.GetComponent<Ship>() == null
+				&& sync.GetComponent<Vagon>() == null && sync.GetComponent<Fish>() == null ? Yes : No;
+			Floaters.Add(sync, cached);
+		}
+		return cached == Yes;
+	}
 }

@@ -1,4 +1,17 @@
 // Stand-in for the game's utility functions (Utils).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
 public static class Utils
 {
+    // Calls that ran the body below (stand-in only, so that a skipped body shows).
+    public static int s_chebyshevCalls;
+
+    // The largest of the three axis distances, through Mathf.Max's params array: one new float[3] a call.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float ChebyshevDistance(Vector3 a, Vector3 b)
+    {
+        s_chebyshevCalls++;
+        return Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y), Mathf.Abs(a.z - b.z));
+    }
 }

@@ -3,4 +3,16 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
+    public ZDO m_zdo;
+
+    // The game finds or makes the object's ZDO here; the stand-in makes one that this game owns.
+    void Awake()
+    {
+        m_zdo = new ZDO();
+        m_zdo.SetOwner(ZDO.s_localUid);
+        m_zdo.SetPosition(transform.position);
+        m_zdo.SetRotation(transform.rotation);
+    }
+
+    public ZDO GetZDO() => m_zdo;
 }

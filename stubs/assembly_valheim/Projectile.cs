@@ -1,0 +1,6 @@
+// Stand-in for the game's arrows, bolts and thrown things (Projectile).
+using UnityEngine;
+
+public class Projectile : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's ships (Ship).
+using UnityEngine;
+
+public class Ship : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's carts (Vagon).
+using UnityEngine;
+
+public class Vagon : MonoBehaviour
+{
+}
