@@ -1,9 +1,14 @@
 // Stand-in for the game's utility functions (Utils).
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using UnityEngine;
 
 public static class Utils
 {
+    // Calls that ran the body below (stand-in only, so that a skipped body shows).
+    public static int s_chebyshevCalls;
+
     public static byte[] Compress(byte[] inputArray)
     {
         using var output = new MemoryStream();
@@ -16,13 +21,7 @@ public static class Utils
         using var output = new MemoryStream();
         using (var gzip = new GZipStream(new MemoryStream(inputArray), CompressionMode.Decompress)) gzip.CopyTo(output);
         return output.ToArray();
-using System.Runtime.CompilerServices;
-using UnityEngine;
-
-public static class Utils
-{
-    // Calls that ran the body below (stand-in only, so that a skipped body shows).
-    public static int s_chebyshevCalls;
+    }
 
     // The largest of the three axis distances, through Mathf.Max's params array: one new float[3] a call.
     [MethodImpl(MethodImplOptions.NoInlining)]
