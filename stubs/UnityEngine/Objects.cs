@@ -12,8 +12,12 @@ namespace UnityEngine
         internal static readonly List<Object> Alive = new List<Object>();
 
         bool _destroyed;
+        static int _lastId;
+        readonly int _instanceId = ++_lastId;
 
         public Object() => Alive.Add(this);
+
+        public int GetInstanceID() => _instanceId;
 
         public string name { get; set; } = "";
 

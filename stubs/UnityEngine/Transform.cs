@@ -24,6 +24,14 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
+
+        /// <summary>True for the parent itself too, as in Unity.</summary>
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t._parent)
+                if (t == parent) return true;
+            return false;
+        }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);

@@ -1,0 +1,43 @@
+// Stand-in for the Adventure Backpacks mod's extension methods (AdventureBackpacks.Extensions).
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace AdventureBackpacks.Extensions
+{
+    public static class ItemDataExtensions
+    {
+        // The item names of the mod's backpacks.
+        public static readonly List<string> BackpackNames = new List<string>
+        {
+            "BackpackSmall", "BackpackMedium", "BackpackLarge",
+        };
+
+        // Counter of checks, for the tests.
+        public static int Calls;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool IsBackpack(this ItemDrop.ItemData item)
+        {
+            Calls++;
+            if (item?.m_shared == null) return false;
+            foreach (string name in BackpackNames)
+                if (item.m_shared.m_name == name) return true;
+            return false;
+        }
+    }
+
+    public static class PlayerExtensions
+    {
+        // Counter of checks, for the tests.
+        public static int Calls;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool IsBackpackEquipped(this Player player)
+        {
+            Calls++;
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetEquippedItems())
+                if (item.IsBackpack()) return true;
+            return false;
+        }
+    }
+}
