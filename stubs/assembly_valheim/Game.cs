@@ -33,5 +33,7 @@ public class Game : MonoBehaviour
         m_playerProfile.Save();
     }
 
+    // Leaving a world: the character is saved; mods hook it to drop what they kept for that world.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown() => SavePlayerProfile(true, false);
 }
