@@ -17,6 +17,8 @@ namespace UnityEngine
 
         public string name { get; set; } = "";
 
+        internal bool IsDestroyed => _destroyed;
+
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = (object)a == null || a._destroyed;
@@ -71,6 +73,8 @@ namespace UnityEngine
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -97,10 +101,26 @@ namespace UnityEngine
             GetComponent<T>() is T own && own != null ? own
                 : transform.Children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
 
+        /// <summary>This object's components of type T and its children's, depth first; inactive objects only when asked.</summary>
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            CollectInChildren(found, includeInactive);
+            return found.ToArray();
+        }
+
+        void CollectInChildren<T>(List<T> found, bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) return;
+            found.AddRange(Components.OfType<T>());
+            foreach (Transform child in transform.Children) child.gameObject.CollectInChildren(found, includeInactive);
+        }
+
         internal override void OnDestroying()
         {
             foreach (Transform child in transform.Children.ToList()) Destroy(child.gameObject);
-            foreach (Component component in Components.ToList()) Destroy(component);
+            // The transform goes last, so that OnDestroy can still reach it.
+            foreach (Component component in Enumerable.Reverse(Components.ToList())) Destroy(component);
         }
     }
 
@@ -110,14 +130,18 @@ namespace UnityEngine
 
         internal void Attach(GameObject owner) => _gameObject = owner;
 
-        public GameObject gameObject => _gameObject;
-        public Transform transform => _gameObject.transform;
+        // As in Unity, a destroyed component's game object can no longer be reached.
+        public GameObject gameObject => IsDestroyed
+            ? throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.")
+            : _gameObject;
+        public Transform transform => gameObject.transform;
         public new string name { get => _gameObject.name; set => _gameObject.name = value; }
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>()
         {
@@ -129,7 +153,16 @@ namespace UnityEngine
         internal override void OnDestroying()
         {
             if (this is MonoBehaviour) Messages.Send(this, "OnDestroy");
+            // A destroyed object leaves its parent's children.
+            if (this is Transform own) own.SetParent(null);
             _gameObject.Components.Remove(this);
+        }
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message)
+        {
         }
     }
 

@@ -52,6 +52,12 @@ namespace UnityEngine
             set { _rotation = value; hasChanged = true; }
         }
 
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
         public Vector3 localPosition
         {
             get => _parent == null ? _position : _position - _parent.position;

@@ -3,7 +3,10 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    public ItemData m_itemData = new ItemData();
+
     public class ItemData
     {
+        public bool m_pickedUp;
     }
 }

@@ -2,4 +2,6 @@
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+
+    public override bool IsPlayer() => true;
 }

@@ -1,0 +1,24 @@
+// Stand-in for Unity's physics body (Rigidbody): its pose is the transform's; nothing is simulated.
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        // Unity's default (Physics.defaultMaxDepenetrationVelocity).
+        public float maxDepenetrationVelocity { get; set; } = 10f;
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's kinds of liquid (LiquidType).
+public enum LiquidType
+{
+    Water,
+    Tar,
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's map tables (MapTable).
+using UnityEngine;
+
+public class MapTable : MonoBehaviour
+{
+}
