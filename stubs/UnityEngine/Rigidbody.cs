@@ -17,5 +17,9 @@ namespace UnityEngine
 
         // Unity 6's name for the body's velocity.
         public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        // Unity's default (Physics.defaultMaxDepenetrationVelocity).
+        public float maxDepenetrationVelocity { get; set; } = 10f;
     }
 }

@@ -4,6 +4,8 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    public ItemData m_itemData = new ItemData();
+
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
@@ -15,5 +17,6 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
         }
+        public bool m_pickedUp;
     }
 }

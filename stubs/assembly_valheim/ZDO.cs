@@ -22,4 +22,6 @@ public class ZDO
     public void Set(int hash, float value) => m_floats[hash] = value;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
     public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
+    // Changes with every update of the data by its owner.
+    public uint DataRevision;
 }

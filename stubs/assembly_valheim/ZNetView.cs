@@ -14,5 +14,7 @@ public class ZNetView : MonoBehaviour
         m_zdo.SetRotation(transform.rotation);
     }
 
+    public bool IsValid() => m_zdo != null;
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public ZDO GetZDO() => m_zdo;
 }
