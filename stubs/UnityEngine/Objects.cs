@@ -12,8 +12,12 @@ namespace UnityEngine
         internal static readonly List<Object> Alive = new List<Object>();
 
         bool _destroyed;
+        static int _lastInstanceId;
+        readonly int _instanceId = System.Threading.Interlocked.Decrement(ref _lastInstanceId);
 
         public Object() => Alive.Add(this);
+
+        public int GetInstanceID() => _instanceId;
 
         public string name { get; set; } = "";
 

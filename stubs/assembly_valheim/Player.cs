@@ -2,4 +2,8 @@
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+
+    /// <summary>The local player has appeared in the world.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnSpawned(bool spawnValkyrie) => m_localPlayer = this;
 }
