@@ -1,0 +1,12 @@
+// Stand-in for a mod that bundles an older LocalizationManager copy, whose members look different.
+using BepInEx;
+using LocalizationManager;
+
+namespace LocalizerModOld
+{
+    [BepInPlugin("standin.LocalizerModOld", "LocalizerModOld", "0.3.1")]
+    public class LocalizerModOld : BaseUnityPlugin
+    {
+        private void Awake() => Localizer.Load(this);
+    }
+}
