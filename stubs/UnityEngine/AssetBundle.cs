@@ -266,7 +266,11 @@ namespace UnityEngine
                 Put32(head, (uint)stored.Length);
                 Put32(head, (uint)plain.Length);
                 Put32(head, 0x40 | 2);
-                if (_format >= 7) head.SetLength(head.Position = (head.Position + 15) / 16 * 16);
+                if (_format >= 7)
+                {
+                    head.Position = (head.Position + 15) / 16 * 16;
+                    head.SetLength(head.Position);
+                }
                 head.Write(stored, 0, stored.Length);
                 head.Write(_data, 0, _data.Length);
                 long size = head.Length;
