@@ -12,8 +12,8 @@ namespace UnityEngine
         internal static readonly List<Object> Alive = new List<Object>();
 
         bool _destroyed;
-        static int _lastId;
-        readonly int _instanceId = ++_lastId;
+        static int _lastInstanceId;
+        readonly int _instanceId = System.Threading.Interlocked.Decrement(ref _lastInstanceId);
 
         public Object() => Alive.Add(this);
 
