@@ -1,0 +1,6 @@
+// Stand-in for the game's smelters, kilns and furnaces (Smelter).
+using UnityEngine;
+
+public class Smelter : MonoBehaviour
+{
+}
