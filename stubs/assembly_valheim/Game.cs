@@ -1,4 +1,5 @@
 // Stand-in for the game's game session (Game): the character save, its 30-minute timer and the frame update.
+// Stand-in for the game's game session (Game).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -36,4 +37,10 @@ public class Game : MonoBehaviour
     // Leaving a world: the character is saved; mods hook it to drop what they kept for that world.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown() => SavePlayerProfile(true, false);
+
+    /// <summary>The world session starts (Unity's Start message).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+    }
 }

@@ -24,4 +24,13 @@ public class ZDO
     public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
     // Changes with every update of the data by its owner.
     public uint DataRevision;
+    int m_prefab;
+    readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
+    public void Set(int hash, int value) => m_ints[hash] = value;
+    // A bool is kept as the number 1 or 0.
+    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
+    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
 }

@@ -20,4 +20,11 @@ public class ZNet : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer) => m_peers.Add(peer);
+    public bool m_isServer;
+    public ZNetPeer m_serverPeer;
+
+    public bool IsServer() => m_isServer;
+
+    /// <summary>The peer of the server this client is connected to; none on the server itself.</summary>
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_serverPeer;
 }
