@@ -68,6 +68,15 @@ namespace UnityEngine
             AddComponent(typeof(Transform));
         }
 
+        /// <summary>A RectTransform among the components takes the place of the Transform, as in Unity.</summary>
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            AddComponent(Array.Find(components, typeof(Transform).IsAssignableFrom) ?? typeof(Transform));
+            foreach (Type type in components)
+                if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
+        }
+
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }

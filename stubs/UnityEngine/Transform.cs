@@ -64,4 +64,8 @@ namespace UnityEngine
         public Vector3 up => _rotation * Vector3.up;
         public Vector3 right => _rotation * Vector3.right;
     }
+
+    public class RectTransform : Transform
+    {
+    }
 }

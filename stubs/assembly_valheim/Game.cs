@@ -4,4 +4,10 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
+
+    // A world starts.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+    }
 }

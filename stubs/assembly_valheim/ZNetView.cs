@@ -3,4 +3,7 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
+    ZDO m_zdo = new ZDO();
+
+    public ZDO GetZDO() => m_zdo;
 }
