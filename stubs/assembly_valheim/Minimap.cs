@@ -1,6 +1,9 @@
 // Stand-in for the game's map (Minimap): what the player explored and the pins, saved with the character.
 using System.Collections;
 using System.Collections.Generic;
+// Stand-in for the game's map (Minimap).
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Minimap : MonoBehaviour
@@ -77,6 +80,25 @@ public class Minimap : MonoBehaviour
         {
             m_updateLocationsTimer = 5f;
             // The game refreshes its location pins here.
+    public class PinData
+    {
+        public RectTransform m_uiElement;
+    }
+
+    public List<PinData> m_pins = new List<PinData>();
+    // Other players' pins, also in m_pins.
+    public List<PinData> m_playerPins = new List<PinData>();
+    public RectTransform m_pinRoot;
+
+    // Gives each pin without one an icon under the pin root, in the order the pins were made.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePins()
+    {
+        foreach (PinData pin in m_pins)
+        {
+            if (pin.m_uiElement != null) continue;
+            pin.m_uiElement = (RectTransform)new GameObject("pin", typeof(RectTransform)).transform;
+            pin.m_uiElement.SetParent(m_pinRoot);
         }
     }
 }

@@ -2,6 +2,7 @@
 using System;
 
 public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
