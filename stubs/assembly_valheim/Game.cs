@@ -40,8 +40,6 @@ public class Game : MonoBehaviour
 
     /// <summary>The world session starts (Unity's Start message).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // A world starts.
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Start()
     {
     }

@@ -1,8 +1,6 @@
 // Stand-in for the game's map (Minimap): what the player explored and the pins, saved with the character.
 using System.Collections;
 using System.Collections.Generic;
-// Stand-in for the game's map (Minimap).
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -30,6 +28,7 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public string m_author = "";
+        public RectTransform m_uiElement;
     }
 
     void Awake()
@@ -80,12 +79,9 @@ public class Minimap : MonoBehaviour
         {
             m_updateLocationsTimer = 5f;
             // The game refreshes its location pins here.
-    public class PinData
-    {
-        public RectTransform m_uiElement;
+        }
     }
 
-    public List<PinData> m_pins = new List<PinData>();
     // Other players' pins, also in m_pins.
     public List<PinData> m_playerPins = new List<PinData>();
     public RectTransform m_pinRoot;

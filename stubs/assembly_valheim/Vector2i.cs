@@ -2,7 +2,6 @@
 using System;
 
 public struct Vector2i : IEquatable<Vector2i>
-public struct Vector2i
 {
     public int x;
     public int y;

@@ -33,11 +33,8 @@ public class ZDO
     // A bool is kept as the number 1 or 0.
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
+    readonly Dictionary<string, int> m_namedInts = new Dictionary<string, int>();
 
-public class ZDO
-{
-    readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
-
-    public int GetInt(string name, int defaultValue = 0) => m_ints.TryGetValue(name, out int value) ? value : defaultValue;
-    public void Set(string name, int value) => m_ints[name] = value;
+    public int GetInt(string name, int defaultValue = 0) => m_namedInts.TryGetValue(name, out int value) ? value : defaultValue;
+    public void Set(string name, int value) => m_namedInts[name] = value;
 }

@@ -30,7 +30,4 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] parameters)
     {
     }
-    ZDO m_zdo = new ZDO();
-
-    public ZDO GetZDO() => m_zdo;
 }
