@@ -59,6 +59,20 @@ namespace UnityEngine
             string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
+    public struct Vector2
+    {
+        public float x;
+        public float y;
+
+        public Vector2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public float sqrMagnitude => x * x + y * y;
+    }
+
     public struct Quaternion : IEquatable<Quaternion>
     {
         public float x;

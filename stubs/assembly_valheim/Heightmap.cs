@@ -18,4 +18,19 @@ public class Heightmap : MonoBehaviour
         Ocean = 256,
         Mistlands = 512,
     }
+
+    // A biome as a dense index, for the biome map's arrays (BiomeHelpers.ToBiomeIndex).
+    public enum BiomeIndex
+    {
+        None,
+        Meadows,
+        Swamp,
+        Mountain,
+        BlackForest,
+        Plains,
+        AshLands,
+        DeepNorth,
+        Ocean,
+        Mistlands,
+    }
 }

@@ -4,4 +4,52 @@ using UnityEngine;
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+
+    // Set from the menu before the session's ZNet exists: whether this peer hosts, its world, and the server it joins.
+    static bool s_isServer;
+    static World s_world;
+    static string s_serverHost = "";
+    static int s_serverHostPort;
+    static ulong s_serverHostId;
+    static OnlineBackendType s_onlineBackend;
+
+    // Called when a world is started (server true) and when a join is started (server false, world null).
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
+    {
+        s_isServer = server;
+        s_world = world;
+    }
+
+    // A server by address or join code.
+    public static void SetServerHost(string host)
+    {
+        SetServerHost(host, 0, OnlineBackendType.Socket);
+    }
+
+    // A server by its Steam id.
+    public static void SetServerHost(ulong serverId)
+    {
+        s_serverHost = "";
+        s_serverHostPort = 0;
+        s_serverHostId = serverId;
+        s_onlineBackend = OnlineBackendType.Steam;
+    }
+
+    public static void SetServerHost(string host, int port, OnlineBackendType backend)
+    {
+        s_serverHost = host ?? "";
+        s_serverHostPort = port;
+        s_serverHostId = 0;
+        s_onlineBackend = backend;
+    }
+
+    // The server last set with SetServerHost, e.g. "Socket/example.org:2456".
+    public static string GetServerString(bool includeBackend = true)
+    {
+        string server = s_serverHostId != 0 ? s_serverHostId.ToString()
+            : s_serverHostPort > 0 ? s_serverHost + ":" + s_serverHostPort : s_serverHost;
+        return includeBackend ? s_onlineBackend + "/" + server : server;
+    }
+
+    public bool IsServer() => s_isServer;
 }

@@ -1,7 +1,43 @@
 // Stand-in for the game's zone system (ZoneSystem).
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
+
+    // Every plant the world places, the game's own and those mods add.
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
+
+    // One vegetation entry: a prefab placed in groups of m_groupSizeMin to m_groupSizeMax plants, spread over m_groupRadius.
+    public class ZoneVegetation
+    {
+        public string m_name = "";
+        public GameObject m_prefab;
+        public int m_groupSizeMin = 1;
+        public int m_groupSizeMax = 1;
+        public float m_groupRadius;
+    }
+
+    // Places one group of every entry in the 64 m zone around zoneCenter and adds the new objects to spawnedObjects.
+    public void PlaceVegetation(Vector3 zoneCenter, int seed, List<ZDO> spawnedObjects)
+    {
+        var random = new System.Random(seed);
+        foreach (ZoneVegetation veg in m_vegetation)
+        {
+            if (veg == null || veg.m_prefab == null) continue;
+            int count = random.Next(veg.m_groupSizeMin, Math.Max(veg.m_groupSizeMin, veg.m_groupSizeMax) + 1);
+            var center = new Vector3(zoneCenter.x + (float)(random.NextDouble() * 64.0 - 32.0), zoneCenter.y,
+                zoneCenter.z + (float)(random.NextDouble() * 64.0 - 32.0));
+            for (int n = 0; n < count; n++)
+            {
+                double angle = random.NextDouble() * 2.0 * Math.PI;
+                float distance = (float)random.NextDouble() * veg.m_groupRadius;
+                var position = new Vector3(center.x + (float)Math.Cos(angle) * distance, center.y,
+                    center.z + (float)Math.Sin(angle) * distance);
+                spawnedObjects.Add(ZDOMan.instance.CreateNewZDO(position, veg.m_prefab.name.GetStableHashCode()));
+            }
+        }
+    }
 }
