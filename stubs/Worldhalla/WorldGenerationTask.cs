@@ -1,5 +1,6 @@
 // Stand-in for Worldhalla's world build (WorldGenerationTask): builds a world from generator, seed and settings in the background.
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Worldhalla.API.Settings;
@@ -29,6 +30,7 @@ namespace Worldhalla.Plugin.Core
 
         public Task<WorldStateWrapper> Completion { get; }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static WorldGenerationTask Start(RegisteredGenerator generator, int seed, ISettings settings)
         {
             Interlocked.Increment(ref Started);

@@ -16,6 +16,7 @@ public class WorldGenerator
     }
 
     // Rings of biomes around the centre, each 500 m square switched by the seed; plain arithmetic, so safe on any thread.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanMargin, bool plainBiomesOnly)
     {
         float distance = (float)Math.Sqrt(wx * wx + wy * wy);
@@ -35,6 +36,7 @@ public class WorldGenerator
         return Heightmap.Biome.Mistlands;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration, bool noMask)
     {
         mask = noMask ? default : new Color(0f, 0f, 0f, 0f);

@@ -1,4 +1,5 @@
 // Stand-in for the game's network session (ZNet).
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZNet : MonoBehaviour
@@ -14,6 +15,7 @@ public class ZNet : MonoBehaviour
     static OnlineBackendType s_onlineBackend;
 
     // Called when a world is started (server true) and when a join is started (server false, world null).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
         s_isServer = server;
@@ -21,12 +23,17 @@ public class ZNet : MonoBehaviour
     }
 
     // A server by address or join code.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetServerHost(string host)
     {
-        SetServerHost(host, 0, OnlineBackendType.Socket);
+        s_serverHost = host ?? "";
+        s_serverHostPort = 0;
+        s_serverHostId = 0;
+        s_onlineBackend = OnlineBackendType.Socket;
     }
 
     // A server by its Steam id.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetServerHost(ulong serverId)
     {
         s_serverHost = "";
@@ -35,6 +42,7 @@ public class ZNet : MonoBehaviour
         s_onlineBackend = OnlineBackendType.Steam;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetServerHost(string host, int port, OnlineBackendType backend)
     {
         s_serverHost = host ?? "";

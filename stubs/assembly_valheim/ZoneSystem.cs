@@ -1,6 +1,7 @@
 // Stand-in for the game's zone system (ZoneSystem).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
@@ -21,6 +22,7 @@ public class ZoneSystem : MonoBehaviour
     }
 
     // Places one group of every entry in the 64 m zone around zoneCenter and adds the new objects to spawnedObjects.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlaceVegetation(Vector3 zoneCenter, int seed, List<ZDO> spawnedObjects)
     {
         var random = new System.Random(seed);
