@@ -35,4 +35,19 @@ public class Heightmap : MonoBehaviour
         }
         return Biome.None;
     }
+
+    // A biome as a dense index, for the biome map's arrays (BiomeHelpers.ToBiomeIndex).
+    public enum BiomeIndex
+    {
+        None,
+        Meadows,
+        Swamp,
+        Mountain,
+        BlackForest,
+        Plains,
+        AshLands,
+        DeepNorth,
+        Ocean,
+        Mistlands,
+    }
 }

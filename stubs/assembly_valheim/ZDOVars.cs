@@ -1,14 +1,8 @@
 // Stand-in for the game's keys of values kept in a ZDO (ZDOVars).
 public static class ZDOVars
 {
-    public static readonly int s_velHash = Hash("vel");
-    public static readonly int s_scaleHash = Hash("scale");
-
-    // The same in every run, unlike string.GetHashCode.
-    static int Hash(string name)
-    {
-        int hash = 5381;
-        foreach (char c in name) hash = hash * 33 + c;
-        return hash;
-    }
+    public static readonly int s_velHash = "vel".GetStableHashCode();
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
+    // The player who built the object; 0 for what the world placed.
+    public static int s_creator = "creator".GetStableHashCode();
 }

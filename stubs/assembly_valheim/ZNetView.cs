@@ -10,7 +10,7 @@ public class ZNetView : MonoBehaviour
     void Awake()
     {
         m_zdo = new ZDO();
-        m_zdo.SetOwner(ZDO.s_localUid);
+        m_zdo.SetOwner(ZDOMan.GetSessionID());
         m_zdo.SetPosition(transform.position);
         m_zdo.SetRotation(transform.rotation);
     }
@@ -23,7 +23,7 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership()
     {
         if (IsOwner()) return;
-        m_zdo.SetOwner(ZDO.s_localUid);
+        m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
 
     /// <summary>Asks the object's owner to run the named call; the stand-in has no network, so nothing is sent.</summary>
