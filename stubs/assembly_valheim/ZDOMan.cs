@@ -1,5 +1,55 @@
 // Stand-in for the game's network data object manager (ZDOMan).
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
 public class ZDOMan
 {
     public static ZDOMan instance;
+    public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    // Zones whose objects changed since the last world save.
+    public HashSet<Vector2i> m_changedZones = new HashSet<Vector2i>();
+    public List<ZDO> m_saveData;
+    private uint m_nextUid = 1;
+
+    public ZDOMan() => instance = this;
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        var zdo = new ZDO { m_uid = new ZDOID(ZDO.s_localUid, m_nextUid++), m_prefab = prefabHash, m_sector = ZoneSystem.GetZone(position) };
+        zdo.SetOwner(ZDO.s_localUid);
+        zdo.SetPosition(position);
+        m_objectsByID.Add(zdo.m_uid, zdo);
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (m_objectsByID.Remove(zdo.m_uid)) m_changedZones.Add(zdo.GetSector());
+    }
+
+    // Before a world save: copies every object, for SaveAsync to write.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PrepareSave()
+    {
+        m_saveData = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values) m_saveData.Add(zdo.Clone());
+    }
+
+    // Writes one file per changed zone from the copies.
+    public void SaveAsync(string folder)
+    {
+        foreach (Vector2i zone in m_changedZones)
+        {
+            var pkg = new ZPackage();
+            foreach (ZDO zdo in m_saveData)
+                if (zdo.GetSector() == zone) zdo.Save(pkg);
+            File.WriteAllBytes(Path.Combine(folder, $"zone_{zone.x}_{zone.y}.zdo"), pkg.GetArray());
+        }
+        m_changedZones.Clear();
+        m_saveData = null;
+    }
 }
