@@ -53,5 +53,21 @@ public class ZNetScene : MonoBehaviour
             ZDOMan.instance.DestroyZDO(pair.Key);
         }
         Object.Destroy(go);
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+
+    // Makes the object of a network data object near a player; one whose prefab no loaded mod registers is
+    // deleted from the world by its owner.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null)
+        {
+            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+            return null;
+        }
+        return new GameObject(prefab.name);
     }
 }
