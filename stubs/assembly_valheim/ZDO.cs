@@ -1,5 +1,4 @@
 // Stand-in for the game's network data object (ZDO): an object's data, its owner and the zone it lies in.
-// Stand-in for the game's network data object (ZDO).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,8 +7,6 @@ public class ZDO
     public ZDOID m_uid;
     internal int m_prefab;
     internal Vector2i m_sector;
-    // This game's own id as an owner of objects; the host and the tests may set it.
-    public static long s_localUid = 1;
     long m_owner;
     Vector3 m_position;
     Quaternion m_rotation = Quaternion.identity;
@@ -43,13 +40,6 @@ public class ZDO
     public Vector2i GetSector() => m_sector;
     public Vector3 GetPosition() => m_position;
 
-    public ZDOID m_uid;
-    internal int m_prefab;
-    internal Vector2i m_sector;
-
-    public void SetOwner(long uid) => m_owner = uid;
-    public bool IsOwner() => m_owner != 0 && m_owner == s_localUid;
-    public Vector3 GetPosition() => m_position;
     // A move marks the zone left and the zone entered, to be written by the next world save.
     public void SetPosition(Vector3 pos)
     {
@@ -73,10 +63,6 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public int GetInt(string name, int defaultValue = 0) => m_namedInts.TryGetValue(name, out int value) ? value : defaultValue;
     public void Set(string name, int value) => m_namedInts[name] = value;
-    // Changes with every update of the data by its owner.
-    public uint DataRevision;
-    public int GetPrefab() => m_prefab;
-    public Vector2i GetSector() => m_sector;
 
     // A copy of what Save writes, for a world save to write later.
     public ZDO Clone() => (ZDO)MemberwiseClone();

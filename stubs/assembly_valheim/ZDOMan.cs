@@ -1,5 +1,4 @@
 // Stand-in for the game's network data object manager (ZDOMan): every object of the world, and the world save.
-// Stand-in for the game's network data object manager (ZDOMan).
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -45,24 +44,6 @@ public class ZDOMan
         if (!zdo.IsOwner()) return;
         if (m_objectsByID.Remove(zdo.m_uid)) m_changedZones.Add(zdo.GetSector());
         zdo.m_valid = false;
-    private uint m_nextUid = 1;
-
-    public ZDOMan() => instance = this;
-
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
-    {
-        var zdo = new ZDO { m_uid = new ZDOID(ZDO.s_localUid, m_nextUid++), m_prefab = prefabHash, m_sector = ZoneSystem.GetZone(position) };
-        zdo.SetOwner(ZDO.s_localUid);
-        zdo.SetPosition(position);
-        m_objectsByID.Add(zdo.m_uid, zdo);
-        return zdo;
-    }
-
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-
-    public void DestroyZDO(ZDO zdo)
-    {
-        if (m_objectsByID.Remove(zdo.m_uid)) m_changedZones.Add(zdo.GetSector());
     }
 
     // Before a world save: copies every object, for SaveAsync to write.

@@ -16,15 +16,24 @@ public class ZNetScene : MonoBehaviour
 
     void Awake() => instance = this;
 
-    // Makes the loaded object of zdo from its prefab; null when the prefab is unknown.
+    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
+
+    // Makes the loaded object of a network data object near a player from its prefab; one whose prefab no
+    // loaded mod registers is deleted from the world by its owner.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject CreateObject(ZDO zdo)
     {
-        GameObject prefab = m_prefabs.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == zdo.GetPrefab());
-        if (prefab == null) return null;
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null)
+        {
+            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+            return null;
+        }
         var go = new GameObject(prefab.name);
         go.transform.position = zdo.GetPosition();
-        m_instances[zdo] = go.AddComponent<ZNetView>();
+        ZNetView view = go.AddComponent<ZNetView>();
+        view.m_zdo = zdo;
+        m_instances[zdo] = view;
         return go;
     }
 
@@ -53,21 +62,5 @@ public class ZNetScene : MonoBehaviour
             ZDOMan.instance.DestroyZDO(pair.Key);
         }
         Object.Destroy(go);
-    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-
-    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-
-    // Makes the object of a network data object near a player; one whose prefab no loaded mod registers is
-    // deleted from the world by its owner.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null)
-        {
-            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
-            return null;
-        }
-        return new GameObject(prefab.name);
     }
 }

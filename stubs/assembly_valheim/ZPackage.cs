@@ -48,10 +48,6 @@ public class ZPackage
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public ZPackage ReadCompressedPackage() => new ZPackage(Utils.Decompress(ReadByteArray()));
-    public int ReadInt() => m_reader.ReadInt32();
-    public bool ReadBool() => m_reader.ReadBoolean();
-    public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public byte[] GetArray()
     {

@@ -14,6 +14,7 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 point) =>
         Physics.Raycast(new Vector3(point.x, 10000f, point.z), Vector3.down, out RaycastHit hit, 20000f,
             LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore) ? hit.point.y : 0f;
+
     // Every plant the world places, the game's own and those mods add.
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
 
@@ -46,6 +47,9 @@ public class ZoneSystem : MonoBehaviour
                     center.z + (float)Math.Sin(angle) * distance);
                 spawnedObjects.Add(ZDOMan.instance.CreateNewZDO(position, veg.m_prefab.name.GetStableHashCode()));
             }
+        }
+    }
+
     public class ZoneLocation
     {
         public string m_prefabName;
