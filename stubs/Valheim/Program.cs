@@ -8,13 +8,17 @@ namespace Valheim
 {
     public static class Program
     {
-        /// <summary>Loads BepInEx/plugins of the game folder given, or of the one beside this program.</summary>
+        /// <summary>
+        /// Loads BepInEx/plugins of the game folder given, or of the one beside this program, then quits as the
+        /// game does when it is closed.
+        /// </summary>
         public static int Main(string[] args)
         {
             string gameRoot = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "game");
             Chainloader.Initialize(gameRoot);
             Chainloader.Start();
             Engine.RunStarts();
+            Application.Quit();
             return 0;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -37,6 +38,31 @@ namespace ValPerfPatcher.Tests
             }
             return root;
         }
+
+        /// <summary>
+        /// Starts the host program over a game folder, as a user does, after writing the lines given into the
+        /// plug-in's config file; returns the BepInEx log of that start.
+        /// </summary>
+        public static string RunHost(string root, params string[] configLines)
+        {
+            if (configLines.Length > 0)
+            {
+                Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+                File.WriteAllLines(ConfigFile(root), configLines);
+            }
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Valheim.dll"));
+            start.ArgumentList.Add(root);
+            using Process host = Process.Start(start);
+            var errors = host.StandardError.ReadToEndAsync();
+            host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Assert.True(host.ExitCode == 0, errors.Result);
+            return File.ReadAllText(Path.Combine(root, "BepInEx", "LogOutput.log"));
+        }
+
+        public static string ConfigFile(string root) =>
+            Path.Combine(root, "BepInEx", "config", "braterix.ValPerfPatcher.cfg");
     }
 
     [CollectionDefinition("game")]
