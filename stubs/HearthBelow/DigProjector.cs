@@ -19,7 +19,7 @@ namespace HearthBelow.Digging
         public bool[] _valid = new bool[Rays];
 
         /// <summary>
-        /// Lays 48 rays round center in the plane of right and normal x right, each probing up to probe for the
+        /// Lays one ray per ring entry (48) round center in the plane of right and normal x right, each probing up to probe for the
         /// ground; true when at least three quarters hit. forward is that second axis as the caller has it, and the
         /// fit works it out itself.
         /// </summary>
@@ -30,15 +30,15 @@ namespace HearthBelow.Digging
             Vector3 side = Vector3.Cross(normal, right);
             float radius = Radius * scale;
             int hits = 0;
-            for (int i = 0; i < Rays; i++)
+            for (int i = 0; i < _ring.Length; i++)
             {
-                double angle = 2.0 * Math.PI * i / Rays;
+                double angle = 2.0 * Math.PI * i / _ring.Length;
                 Vector3 point = center + right * (float)Math.Cos(angle) * radius + side * (float)Math.Sin(angle) * radius;
                 _valid[i] = Math.Abs(point.y - GroundY) <= probe;
                 _ring[i] = _valid[i] ? new Vector3(point.x, GroundY, point.z) : point;
                 if (_valid[i]) hits++;
             }
-            return hits * 4 >= Rays * 3;
+            return hits * 4 >= _ring.Length * 3;
         }
     }
 }
