@@ -19,8 +19,8 @@ namespace HearthBelow.Digging
         public bool[] _valid = new bool[Rays];
 
         /// <summary>
-        /// Lays one ray per ring entry (48) round center in the plane of right and normal x right, each probing up to probe for the
-        /// ground; true when at least three quarters hit. forward is that second axis as the caller has it, and the
+        /// Lays one ray per ring entry (48) round center in the plane of right and normal x right, each probing up to
+        /// probe for the ground; true when at least three quarters hit. forward is that second axis as the caller has it, and the
         /// fit works it out itself.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
