@@ -32,10 +32,9 @@ internal static class FarmingGhostPlantFix
     /// <summary>
     /// Returning false skips only Farming's postfix. A plant with a view but no ZDO is skipped too.
     /// </summary>
-    private static bool Prefix(Plant __instance)
+    private static bool Prefix(Plant __0)
     {
-        // A null plant is treated as having no view.
-        ZNetView nview = __instance == null ? null : _nview(__instance);
+        ZNetView nview = __0 == null ? null : _nview(__0);
         return nview != null && nview.GetZDO() != null;
     }
 }

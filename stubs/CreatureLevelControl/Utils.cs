@@ -1,5 +1,6 @@
-// Stand-in for Creature Level & Loot Control's helpers: the server time request (CreatureLevelControl.Utils).
+// Stand-in for Creature Level & Loot Control's helpers: the server time request and the mod's own clock of the server's time (CreatureLevelControl.Utils).
 using System.Runtime.CompilerServices;
+using UnityEngine;
 
 namespace CreatureLevelControl
 {
@@ -16,5 +17,18 @@ namespace CreatureLevelControl
             requestsSent++;
             lastRequest = "CLLC GetServerTime";
         }
+
+        // The server's time at its last answer, and the local time the answer came; in between, the mod moves it forward itself.
+        public static double serverTime;
+        static float answeredAt;
+
+        /// <summary>The server's answer to a request.</summary>
+        public static void OnServerTime(double time)
+        {
+            serverTime = time;
+            answeredAt = Time.unscaledTime;
+        }
+
+        public static double GetServerTime() => serverTime + (Time.unscaledTime - answeredAt);
     }
 }
