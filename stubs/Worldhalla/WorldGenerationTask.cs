@@ -12,8 +12,9 @@ namespace Worldhalla.Plugin.Core
         // How long a build works, in milliseconds.
         public static int BuildMilliseconds = 300;
 
-        // How many builds Start has begun.
+        // How many builds Start has begun, and how many were cancelled.
         public static int Started;
+        public static int Cancelled;
 
         readonly CancellationTokenSource m_cancel = new CancellationTokenSource();
 
@@ -37,6 +38,10 @@ namespace Worldhalla.Plugin.Core
             return new WorldGenerationTask(generator, seed, settings);
         }
 
-        public void Cancel() => m_cancel.Cancel();
+        public void Cancel()
+        {
+            Interlocked.Increment(ref Cancelled);
+            m_cancel.Cancel();
+        }
     }
 }
