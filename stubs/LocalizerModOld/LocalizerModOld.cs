@@ -4,7 +4,8 @@ using LocalizationManager;
 
 namespace LocalizerModOld
 {
-    [BepInPlugin("standin.LocalizerModOld", "LocalizerModOld", "0.3.1")]
+    // Its GUID sorts before braterix.ValPerfPatcher, so it loads before Plugin, whose log line counts its copy.
+    [BepInPlugin("a.standin.LocalizerModOld", "LocalizerModOld", "0.3.1")]
     public class LocalizerModOld : BaseUnityPlugin
     {
         private void Awake() => Localizer.Load(this);

@@ -5,7 +5,8 @@ using LocalizationManager;
 
 namespace LocalizerModOne
 {
-    [BepInPlugin("standin.LocalizerModOne", "LocalizerModOne", "1.2.0")]
+    // Its GUID sorts before braterix.ValPerfPatcher, so it loads before Plugin, whose log line counts its copy.
+    [BepInPlugin("a.standin.LocalizerModOne", "LocalizerModOne", "1.2.0")]
     public class LocalizerModOne : BaseUnityPlugin
     {
         private void Awake()

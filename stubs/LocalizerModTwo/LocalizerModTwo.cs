@@ -4,6 +4,7 @@ using LocalizationManager;
 
 namespace LocalizerModTwo
 {
+    // Its GUID sorts after braterix.ValPerfPatcher: its copy is patched at the first SetupLanguage.
     [BepInPlugin("standin.LocalizerModTwo", "LocalizerModTwo", "0.9.4")]
     public class LocalizerModTwo : BaseUnityPlugin
     {

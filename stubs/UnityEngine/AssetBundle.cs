@@ -58,7 +58,8 @@ namespace UnityEngine
     /// each), then from format 7 on zeros up to a multiple of 16. The block info is stored raw (flags &amp; 0x3f = 0)
     /// or LZ4 (2, 3), after the header or, with flag 0x80, at the end of the file. It holds a 16-byte hash, a block
     /// count, 10 bytes per block (plain size, stored size, flags whose low 6 bits are the block's compression: 0
-    /// none, 1 LZMA, 2 LZ4, 3 LZ4HC) and a node count. The blocks' bytes follow the block info (or the header).
+    /// none, 1 LZMA, 2 LZ4, 3 LZ4HC) and its files (a count, then per file an 8-byte offset and size into the unpacked
+    /// blocks, 4-byte flags and a path). The blocks' bytes follow the block info (or the header).
     /// Loading does what costs time in Unity: every LZMA block is unpacked whole, counted in LzmaBlocksUnpacked.
     /// All operations finish before they return. Checksums are not kept, so a crc is not checked.
     /// </summary>
@@ -184,7 +185,7 @@ namespace UnityEngine
             }
             foreach (ushort flags in archive.Flags)
                 if ((flags & 0x3f) == 1) LzmaBlocksUnpacked++;
-            return new AssetBundle { name = name };
+            return new AssetBundle { name = name, _assets = archive.Files() };
         }
 
         sealed class Archive
@@ -233,6 +234,10 @@ namespace UnityEngine
                     }
                     a._data = new byte[total];
                     Buffer.BlockCopy(b, atEnd ? p : infoAt + stored, a._data, 0, total);
+                    a._nodes = new (long, long, uint, string)[(int)U32(info, ref q)];
+                    for (int i = 0; i < a._nodes.Length; i++)
+                        a._nodes[i] = ((long)U32(info, ref q) << 32 | U32(info, ref q),
+                            (long)U32(info, ref q) << 32 | U32(info, ref q), U32(info, ref q), Text(info, ref q));
                     return a;
                 }
                 catch (ArgumentException) { return null; }
@@ -253,7 +258,16 @@ namespace UnityEngine
                     info.WriteByte((byte)(Flags[i] >> 8));
                     info.WriteByte((byte)Flags[i]);
                 }
-                Put32(info, 0);
+                Put32(info, (uint)_nodes.Length);
+                foreach ((long offset, long length, uint flags, string path) in _nodes)
+                {
+                    Put32(info, (uint)(offset >> 32));
+                    Put32(info, (uint)offset);
+                    Put32(info, (uint)(length >> 32));
+                    Put32(info, (uint)length);
+                    Put32(info, flags);
+                    PutText(info, path);
+                }
                 byte[] plain = info.ToArray(), stored = Lz4.Encode(plain);
 
                 var head = new MemoryStream();
@@ -310,6 +324,18 @@ namespace UnityEngine
                 s.WriteByte((byte)(value >> 8));
                 s.WriteByte((byte)value);
             }
+
+            // The files the block info lists (offset and size in the unpacked data, flags, path).
+            (long Offset, long Size, uint Flags, string Path)[] _nodes;
+
+            // Each listed file's path and its bytes as text; the blocks are kept as their plain bytes.
+            public System.Collections.Generic.Dictionary<string, string> Files()
+            {
+                var files = new System.Collections.Generic.Dictionary<string, string>();
+                foreach (var node in _nodes)
+                    files[node.Path] = Encoding.UTF8.GetString(_data, (int)node.Offset, (int)node.Size);
+                return files;
+            }
         }
 
         static class Lz4
@@ -358,5 +384,14 @@ namespace UnityEngine
                 return nibble;
             }
         }
+
+        System.Collections.Generic.Dictionary<string, string> _assets;
+
+        /// <summary>The names of the bundle's assets: here the paths of the files its block info lists.</summary>
+        public string[] GetAllAssetNames() => new System.Collections.Generic.List<string>(_assets.Keys).ToArray();
+
+        /// <summary>A TextAsset holding the named file's bytes; null for another type or an unknown name.</summary>
+        public T LoadAsset<T>(string name) where T : Object =>
+            _assets.TryGetValue(name, out string text) ? new TextAsset(text) as T : null;
     }
 }
