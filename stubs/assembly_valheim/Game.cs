@@ -14,8 +14,10 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void Update() => UpdateSaving(Time.deltaTime);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateSaving(float dt)
     {
         m_saveTimer += dt;

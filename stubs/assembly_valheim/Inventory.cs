@@ -15,4 +15,15 @@ public class Inventory
             if (item.m_equipped) equipped.Add(item);
         return equipped;
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_shared.m_name);
+            pkg.Write(item.m_equipped);
+        }
+    }
 }

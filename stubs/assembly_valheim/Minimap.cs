@@ -97,4 +97,7 @@ public class Minimap : MonoBehaviour
             pin.m_uiElement.SetParent(m_pinRoot);
         }
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveMapData(PlayerProfile profile) => profile.m_mapData = GetMapData();
 }

@@ -54,4 +54,10 @@ public class ZPackage
         m_writer.Flush();
         return m_stream.ToArray();
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public byte[] GenerateHash()
+    {
+        using (var sha = System.Security.Cryptography.SHA512.Create()) return sha.ComputeHash(GetArray());
+    }
 }
