@@ -28,6 +28,7 @@ namespace ValPerfPatcher.Tests
         public MapWorld(string root)
         {
             // Leaving the last world first, so the fix has no map of an earlier test to compare with.
+            Game.m_playerProfile.m_filename = Path.Combine(root, "characters", "left.fch");
             Game.Shutdown();
             Profile = Game.m_playerProfile = new PlayerProfile { m_filename = Path.Combine(root, "characters", Guid.NewGuid() + ".fch") };
             Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
