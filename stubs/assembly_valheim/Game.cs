@@ -1,5 +1,4 @@
 // Stand-in for the game's game session (Game): the character save, its 30-minute timer and the frame update.
-// Stand-in for the game's game session (Game).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
