@@ -11,7 +11,7 @@ namespace ValPerfPatcher;
 public static class SaveTiming
 {
     /// <summary>
-    /// UnpatchSelf removes only the patches made under this id, so patches made by other code on
+    /// UnpatchAll with this id removes only the patches made under it, so patches made by other code on
     /// the same methods stay in place.
     /// </summary>
     public const string HarmonyId = "braterix.ValPerfPatcher.SaveTiming";

@@ -30,6 +30,8 @@ namespace ValPerfPatcher.Tests
         public void OtherPlayersAreDrawnLast()
         {
             (Minimap map, Minimap.PinData[] pins) = Map();
+            // A pin that is gone from the player list is passed over.
+            map.m_playerPins.Add(null);
             map.UpdatePins();
             Assert.Equal(new[] { 0, 2, 1 }, Order(map, pins));
         }

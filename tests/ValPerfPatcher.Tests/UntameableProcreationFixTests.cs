@@ -25,11 +25,15 @@ namespace ValPerfPatcher.Tests
         [Fact]
         public void UntameableCreaturesAreSkippedAndTamedOnesStillBreed()
         {
-            Procreation fox = Creature(false), wolf = Creature(true);
+            Procreation fox = Creature(false), wolf = Creature(true), gone = Creature(true);
+            // A destroyed Tameable counts as none.
+            UnityEngine.Object.Destroy(gone.GetComponent<Tameable>());
             fox.Procreate();
             wolf.Procreate();
+            gone.Procreate();
             Assert.Equal(0, LovePoints(fox));
             Assert.Equal(1, LovePoints(wolf));
+            Assert.Equal(0, LovePoints(gone));
         }
 
         [Fact]

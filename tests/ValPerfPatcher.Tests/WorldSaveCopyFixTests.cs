@@ -31,6 +31,9 @@ namespace ValPerfPatcher.Tests
                 objects.Add(world.CreateNewZDO(new Vector3(i % 100 * 64f, 0f, i / 100 % 20), 1));
             world.PrepareSave();
             world.SaveAsync(Folder());
+            // Nothing changed since: nothing is copied.
+            world.PrepareSave();
+            Assert.Empty(world.m_saveData);
             objects[5].SetPosition(objects[5].GetPosition() + Vector3.up);
             objects[17].SetPosition(objects[17].GetPosition() + Vector3.up);
 
