@@ -52,8 +52,7 @@ namespace ValPerfPatcher.Tests
         [Fact]
         public void ChangedSettingIsUsedAtOnce()
         {
-            ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-            ConfigEntryBase interval = config[config.Keys.First(d => d.Key == "Minimap level refresh seconds")];
+            ConfigEntryBase interval = Game.Setting("Minimap level refresh seconds");
             object old = interval.BoxedValue;
             try
             {

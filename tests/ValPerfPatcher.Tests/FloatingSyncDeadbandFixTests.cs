@@ -87,8 +87,7 @@ namespace ValPerfPatcher.Tests
         [Fact]
         public void AChangedStepAppliesAtOnceAndZeroSendsEveryMove()
         {
-            ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-            ConfigEntryBase step = config[config.Keys.Single(d => d.Key == "Floating object sync step cm")];
+            ConfigEntryBase step = Game.Setting("Floating object sync step cm");
             try
             {
                 step.BoxedValue = 10f;

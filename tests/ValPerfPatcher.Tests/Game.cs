@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
@@ -60,6 +62,10 @@ namespace ValPerfPatcher.Tests
             Assert.True(host.ExitCode == 0, errors.Result);
             return File.ReadAllText(Path.Combine(root, "BepInEx", "LogOutput.log"));
         }
+
+        /// <summary>A setting of the loaded plug-in's own config file, by its key.</summary>
+        public static ConfigEntryBase Setting(string key) =>
+            Chainloader.PluginInfos[Plugin.Guid].Instance.Config.Single(e => e.Key.Key == key).Value;
 
         public static string ConfigFile(string root) =>
             Path.Combine(root, "BepInEx", "config", "braterix.ValPerfPatcher.cfg");

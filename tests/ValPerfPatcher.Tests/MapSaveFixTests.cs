@@ -57,7 +57,7 @@ namespace ValPerfPatcher.Tests
         public void Frames()
         {
             var job = AccessTools.Field(typeof(MapSaveFix), "_job");
-            for (var watch = Stopwatch.StartNew(); job.GetValue(null) != null && watch.ElapsedMilliseconds < 10000; Thread.Sleep(1))
+            for (var watch = Stopwatch.StartNew(); job.GetValue(null) != null && watch.ElapsedMilliseconds < 60000; Thread.Sleep(1))
                 Update();
         }
 

@@ -153,8 +153,7 @@ namespace ValPerfPatcher.Tests
         [Fact]
         public void LeftAloneCreaturesFollowTheSetting()
         {
-            var config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config
-                .Single(e => e.Key.Key == "Creatures left alone by the ice fix").Value;
+            var config = Game.Setting("Creatures left alone by the ice fix");
             object old = config.BoxedValue;
             using var scene = new IceScene(6500f);
             try

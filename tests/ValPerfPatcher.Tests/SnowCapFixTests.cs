@@ -13,9 +13,6 @@ namespace ValPerfPatcher.Tests
         {
         }
 
-        static ConfigEntryBase Setting(string key) =>
-            Chainloader.PluginInfos[Plugin.Guid].Instance.Config.Single(e => e.Key.Section == "Snow" && e.Key.Key == key).Value;
-
         // A piece under full snow (build-up 1) in a biome; the snow drawn is 0 to 1 tall.
         static WearNTear Piece(string name, Piece.PieceCategory category, Heightmap.Biome biome = Heightmap.Biome.Meadows)
         {
@@ -82,31 +79,31 @@ namespace ValPerfPatcher.Tests
             WearNTear wall = Piece("stone_wall(Clone)", global::Piece.PieceCategory.Building);
             WearNTear north = Piece("piece_chest(Clone)", global::Piece.PieceCategory.Furniture, Heightmap.Biome.DeepNorth);
             string[] keys = { "Snow cap percent", "Capped pieces", "Cap Deep North too", "Cap applies to" };
-            object[] old = keys.Select(k => Setting(k).BoxedValue).ToArray();
+            object[] old = keys.Select(k => Game.Setting(k).BoxedValue).ToArray();
             try
             {
                 Drawn(wall);
                 Drawn(north);
-                Setting("Snow cap percent").BoxedValue = 40f;
-                Setting("Capped pieces").BoxedValue = " , Stone_Wall";
+                Game.Setting("Snow cap percent").BoxedValue = 40f;
+                Game.Setting("Capped pieces").BoxedValue = " , Stone_Wall";
                 Assert.Equal(0.4f, Shown(wall), 3);
                 Assert.Equal(1f, Shown(north));
-                Setting("Cap Deep North too").BoxedValue = true;
+                Game.Setting("Cap Deep North too").BoxedValue = true;
                 Assert.Equal(0.4f, Shown(north), 3);
 
-                Setting("Capped pieces").BoxedValue = "";
+                Game.Setting("Capped pieces").BoxedValue = "";
                 Assert.Equal(1f, Shown(wall));
-                Setting("Cap applies to").BoxedValue = SnowCapScope.AllPieces;
+                Game.Setting("Cap applies to").BoxedValue = SnowCapScope.AllPieces;
                 Assert.Equal(0.4f, Shown(wall), 3);
-                Setting("Cap applies to").BoxedValue = SnowCapScope.ListedPieces;
+                Game.Setting("Cap applies to").BoxedValue = SnowCapScope.ListedPieces;
                 Assert.Equal(1f, Shown(north));
-                Setting("Snow cap percent").BoxedValue = 100f;
-                Setting("Cap applies to").BoxedValue = SnowCapScope.AllPieces;
+                Game.Setting("Snow cap percent").BoxedValue = 100f;
+                Game.Setting("Cap applies to").BoxedValue = SnowCapScope.AllPieces;
                 Assert.Equal(1f, Shown(wall));
             }
             finally
             {
-                for (int i = 0; i < keys.Length; i++) Setting(keys[i]).BoxedValue = old[i];
+                for (int i = 0; i < keys.Length; i++) Game.Setting(keys[i]).BoxedValue = old[i];
                 Object.Destroy(wall.gameObject);
                 Object.Destroy(north.gameObject);
             }

@@ -51,8 +51,7 @@ namespace ValPerfPatcher.Tests
         [Fact]
         public void AChangedIntervalAppliesAtOnceAndZeroMeansTheGamesRate()
         {
-            ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-            ConfigEntryBase interval = config[config.Keys.Single(d => d.Key == "Static object ground check interval")];
+            ConfigEntryBase interval = Game.Setting("Static object ground check interval");
             try
             {
                 interval.BoxedValue = 6f;
