@@ -1,5 +1,3 @@
-using System.Linq;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using CreatureLevelControl;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx.Bootstrap;
 using Seasonality;
 using UnityEngine;
 using Xunit;

@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
