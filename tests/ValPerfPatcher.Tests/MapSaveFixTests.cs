@@ -19,6 +19,7 @@ namespace ValPerfPatcher.Tests
         readonly Minimap _oldMap = Minimap.instance;
         readonly ZNet _oldNet = ZNet.instance;
         static readonly System.Reflection.MethodInfo GameUpdate = AccessTools.Method(typeof(global::Game), "Update");
+        static readonly System.Reflection.MethodInfo UpdateSaving = AccessTools.Method(typeof(global::Game), "UpdateSaving");
 
         public readonly global::Game Game = new GameObject("game").AddComponent<global::Game>();
         public readonly PlayerProfile Profile;
@@ -46,11 +47,12 @@ namespace ValPerfPatcher.Tests
         // One frame of the game.
         public void Update() => GameUpdate.Invoke(Game, null);
 
-        // A frame in which the 30-minute timer fires.
+        // The 30-minute timer firing. Only the timer step of the frame runs, so the frame that finishes the save is
+        // always a later one, however fast the pack thread is.
         public void TimerSave()
         {
             Game.m_saveTimer = 1801f;
-            Update();
+            UpdateSaving.Invoke(Game, new object[] { 0f });
         }
 
         // Frames until the fix's job is done with, as the game runs them.
