@@ -34,6 +34,7 @@ internal static class FarmingGhostPlantFix
     /// </summary>
     private static bool Prefix(Plant __0)
     {
+        // A null plant is treated as having no view.
         ZNetView nview = __0 == null ? null : _nview(__0);
         return nview != null && nview.GetZDO() != null;
     }

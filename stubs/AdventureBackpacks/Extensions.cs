@@ -20,6 +20,11 @@ namespace AdventureBackpacks.Extensions
         {
             Calls++;
             if (item?.m_shared == null) return false;
+            // An item carrying the mod's backpack data, under its current or older name, is a backpack.
+            if (item.m_customData != null &&
+                (item.m_customData.ContainsKey("AdventureBackpacks#AdventureBackpacks.Components.BackpackComponent") ||
+                 item.m_customData.ContainsKey("JotunnBackpacks#JotunnBackpacks.BackpackComponent")))
+                return true;
             foreach (string name in BackpackNames)
                 if (item.m_shared.m_name == name) return true;
             return false;

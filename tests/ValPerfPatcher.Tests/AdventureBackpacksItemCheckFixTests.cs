@@ -55,6 +55,15 @@ namespace ValPerfPatcher.Tests
         }
 
         [Fact]
+        public void AnItemCarryingOlderBackpackDataGetsTheModsYesOnTheFirstAndLaterCalls()
+        {
+            var axe = new ItemDrop.ItemData.SharedData { m_name = "Axe" };
+            ItemDrop.ItemData marked = Item(axe);
+            marked.m_customData["JotunnBackpacks#JotunnBackpacks.BackpackComponent"] = "";
+            Assert.Equal(((true, false, true), 2), With(Me(), () => (marked.IsBackpack(), Item(axe).IsBackpack(), marked.IsBackpack())));
+        }
+
+        [Fact]
         public void EquippedBackpackIsFoundOnTheShoulderOrInTheInventoryWithoutTheModsListWalk()
         {
             Player me = Me();
