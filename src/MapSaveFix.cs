@@ -35,7 +35,9 @@ namespace ValPerfPatcher
         private static Snapshot _last;
         private static byte[] _lastBytes;
         private static byte[] _buffer;
-        private static byte[] _checkBuffer;
+        // One per thread, made by Prepare or on first use, so SelfTest never reads back into the
+        // buffer of a pack running on another thread.
+        [ThreadStatic] private static byte[] _checkBuffer;
         private static readonly Stack<Snapshot> _spares = new Stack<Snapshot>();
 
         private static bool _disabled;

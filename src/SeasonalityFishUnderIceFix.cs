@@ -61,6 +61,8 @@ internal static class SeasonalityFishUnderIceFix
     /// Entries die with their creature, so destroyed creatures need no cleanup.
     /// </summary>
     private static ConditionalWeakTable<Character, Kind> Swimmers = new ConditionalWeakTable<Character, Kind>();
+    // the water effects this fix has turned off, and only those, are turned on again
+    private static readonly ConditionalWeakTable<GameObject, object> Hidden = new ConditionalWeakTable<GameObject, object>();
 
     private sealed class Kind
     {
@@ -251,11 +253,15 @@ internal static class SeasonalityFishUnderIceFix
     {
         var fx = _waterFx(__instance);
         if (fx == null) return;
-        // While frozen and in water, active effects are turned off. Otherwise inactive ones are
-        // turned on. Effects already in the wanted state are not touched.
+        // While frozen and in water, active effects are turned off. Otherwise only the effects
+        // turned off here are turned on again; the others are left to the game.
         bool on = _frozen && _waterLevel(__instance) > _tarLevel(__instance);
         foreach (var go in fx)
-            if (go != null && go.activeSelf == on) go.SetActive(!on);
+        {
+            if (go == null || go.activeSelf != on) continue;
+            if (on) { go.SetActive(false); Hidden.Remove(go); Hidden.Add(go, null); }
+            else if (Hidden.Remove(go)) go.SetActive(true);
+        }
     }
 
     private static void Refresh(object sender, System.EventArgs e)

@@ -134,14 +134,22 @@ namespace ValPerfPatcher.Tests
         public void ThawedWaterChangesNothing()
         {
             using var scene = new IceScene(6400f);
-            Configs.m_season.Value = Season.Summer;
             Character serpent = Creature(scene, "Serpent(Clone)", 0f, 28f);
             GameObject ripple = scene.Make("ripple", 0f, 30f);
-            ripple.SetActive(false);
-            serpent.m_waterEffects_instances = new[] { ripple };
+            // One the game has turned off itself.
+            GameObject off = scene.Make("ripple off", 0f, 30f);
+            off.SetActive(false);
+            serpent.m_waterEffects_instances = new[] { ripple, off };
+            SwimLevel(serpent, scene);
+            serpent.UpdateContinousEffects();
+            Assert.False(ripple.activeSelf);
+
+            // After the thaw, the ripple hidden on the ice shows again and the other stays off.
+            Configs.m_season.Value = Season.Summer;
             Assert.Equal(30f, SwimLevel(serpent, scene));
             serpent.UpdateContinousEffects();
             Assert.True(ripple.activeSelf);
+            Assert.False(off.activeSelf);
 
             Fish fish = scene.Make("Fish1(Clone)", 10f, 30.2f, typeof(ZNetView), typeof(Fish)).GetComponent<Fish>();
             fish.ConsiderJump(0.02f);
