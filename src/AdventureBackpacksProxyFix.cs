@@ -115,7 +115,7 @@ namespace ValPerfPatcher
             var getName = AccessTools.PropertyGetter(typeof(UnityEngine.Object), "name");
             var startsWith = AccessTools.Method(typeof(string), nameof(string.StartsWith),
                 new[] { typeof(string) });
-            var service = AccessTools.Method(typeof(AdventureBackpacksProxyFix), nameof(IsProxy));
+            var isProxy = AccessTools.Method(typeof(AdventureBackpacksProxyFix), nameof(IsProxy));
             var code = new List<CodeInstruction>(instructions);
 
             // Only where this pattern occurs exactly once and with no jump into
@@ -148,7 +148,7 @@ namespace ValPerfPatcher
             // The three instructions become one call to IsProxy, which keeps
             // the first instruction's labels.
             code[at].opcode = OpCodes.Call;
-            code[at].operand = service;
+            code[at].operand = isProxy;
             code.RemoveRange(at + 1, 2);
             _replaced++;
 

@@ -36,7 +36,7 @@ namespace ValPerfPatcher
             var claim = AccessTools.Method(typeof(ZNetView), nameof(ZNetView.ClaimOwnership));
             var isOwner = AccessTools.Method(typeof(ZNetView), nameof(ZNetView.IsOwner));
             // This is set only where the switch calls IsOwner, and only then is the prefix added.
-            bool takesOwnership = false;
+            bool checksOwner = false;
 
             foreach (var instruction in original)
             {
@@ -53,11 +53,11 @@ namespace ValPerfPatcher
 
                 if (instruction.Calls(isOwner))
                 {
-                    takesOwnership = true;
+                    checksOwner = true;
                 }
             }
 
-            if (!takesOwnership)
+            if (!checksOwner)
             {
                 return $"already done by AutomaticFuel {Plugin.VersionOf(AutomaticFuelSmelterScanFix.TargetGuid)} itself (it no longer needs ownership to switch a fire)";
             }

@@ -99,11 +99,11 @@ namespace ValPerfPatcher
                 worldState = RiverheimLoadFix._getState(gen);
                 if (worldState != null && _stateBiome == null) return "Worldhalla's map lookups have changed since this fix was written";
             }
-            bool copy = worldState != null;
+            bool customWorld = worldState != null;
             // GenerateBiomePoints is checked with self: true so this plugin's own prefix is
             // allowed. The ?? chain reports the first unexpected owner.
-            return (OtherHooks(_getBiome, copy) ?? OtherHooks(_getBiomeHeight, copy) ?? OtherHooks(_generatePoints, false, self: true)) is string biome
-                ? biome + " also hooks the biome lookups" : null;
+            return (OtherHooks(_getBiome, customWorld) ?? OtherHooks(_getBiomeHeight, customWorld) ?? OtherHooks(_generatePoints, false, self: true)) is string owner
+                ? owner + " also hooks the biome lookups" : null;
         }
 
         private static string OtherHooks(MethodBase method, bool customWorld, bool self = false)

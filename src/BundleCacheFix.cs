@@ -427,10 +427,10 @@ namespace ValPerfPatcher
             var p = 16;
             var count = ReadI32BE(block, p); p += 4;
             if (count <= 0 || 20 + count * 10 > block.Length) return false;
-            var scripted = false;
+            var hasLzmaBlock = false;
             for (var i = 0; i < count; i++, p += 10)
-                if ((((block[p + 8] << 8) | block[p + 9]) & 0x3f) == 1) { scripted = true; break; }
-            return scripted;
+                if ((((block[p + 8] << 8) | block[p + 9]) & 0x3f) == 1) { hasLzmaBlock = true; break; }
+            return hasLzmaBlock;
         }
 
         /// <summary>

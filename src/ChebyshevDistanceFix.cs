@@ -40,12 +40,12 @@ namespace ValPerfPatcher
         {
             // For example, a=(0,0,0) and b=(3,-5,2) give 5. Returning false skips the original, so
             // __result is what callers get.
-            var lx = Mathf.Abs(a.x - b.x);
-            var ly = Mathf.Abs(a.y - b.y);
-            var lz = Mathf.Abs(a.z - b.z);
-            if (ly > lx) lx = ly;
-            if (lz > lx) lx = lz;
-            __result = lx;
+            var dx = Mathf.Abs(a.x - b.x);
+            var dy = Mathf.Abs(a.y - b.y);
+            var dz = Mathf.Abs(a.z - b.z);
+            if (dy > dx) dx = dy;
+            if (dz > dx) dx = dz;
+            __result = dx;
             return false;
         }
     }

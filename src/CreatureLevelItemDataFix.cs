@@ -25,11 +25,11 @@ internal static class CreatureLevelItemDataFix
     public static string Apply(Harmony harmony)
     {
         _data = Plugin.ModType("org.bepinex.plugins.creaturelevelcontrol", "CreatureLevelControl.OriginalItemData", true);
-        System.Type itemData = Plugin.ModType("org.bepinex.plugins.creaturelevelcontrol", "CreatureLevelControl.ItemControl", true);
-        System.Type postfix = itemData == null ? null
-            : AccessTools.Inner(itemData, "PatchConfigReading");
-        MethodInfo target = postfix == null ? null
-            : AccessTools.DeclaredMethod(postfix, "Postfix");
+        System.Type itemControl = Plugin.ModType("org.bepinex.plugins.creaturelevelcontrol", "CreatureLevelControl.ItemControl", true);
+        System.Type configPatch = itemControl == null ? null
+            : AccessTools.Inner(itemControl, "PatchConfigReading");
+        MethodInfo target = configPatch == null ? null
+            : AccessTools.DeclaredMethod(configPatch, "Postfix");
         _init = _data == null ? null : AccessTools.DeclaredMethod(_data, "Init", System.Type.EmptyTypes);
         MethodInfo addComponentDefinition = AccessTools.Method(typeof(GameObject),
             "AddComponent", System.Type.EmptyTypes);

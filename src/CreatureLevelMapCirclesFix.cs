@@ -30,7 +30,7 @@ internal static class CreatureLevelMapCirclesFix
         System.Type control = Plugin.ModType("org.bepinex.plugins.creaturelevelcontrol", "CreatureLevelControl.CreatureLevelControl", true);
         System.Type nested = circles == null ? null
             : AccessTools.Inner(circles, "PatchMinimapCircles");
-        MethodInfo fileCheck = nested == null ? null
+        MethodInfo postfix = nested == null ? null
             : AccessTools.DeclaredMethod(nested, "Postfix", new[] { typeof(Minimap) });
         MethodInfo draw = circles == null ? null
             : AccessTools.DeclaredMethod(circles, "DrawDistanceLevelCircles", new[] { typeof(Minimap) });
@@ -48,7 +48,7 @@ internal static class CreatureLevelMapCirclesFix
         FieldInfo heightTexture = AccessTools.DeclaredField(typeof(Minimap), "m_heightTexture");
         // The three colour fields must be static Color[] and both textures Texture2D. SetValue and
         // the field refs below rely on these types.
-        if (fileCheck == null || draw == null || !draw.IsStatic
+        if (postfix == null || draw == null || !draw.IsStatic
             || factor == null || show == null
             || forestTexture == null || forestTexture.FieldType != typeof(Texture2D)
             || heightTexture == null || heightTexture.FieldType != typeof(Texture2D)
@@ -66,7 +66,7 @@ internal static class CreatureLevelMapCirclesFix
         try
         {
             List<CodeInstruction> drawing = PatchProcessor.GetOriginalInstructions(draw);
-            List<CodeInstruction> postfixCode = PatchProcessor.GetOriginalInstructions(fileCheck);
+            List<CodeInstruction> postfixCode = PatchProcessor.GetOriginalInstructions(postfix);
             // The drawing must read both settings. The postfix must call the drawing and store all
             // three colour fields, since PostfixPrefix replaces it with just those steps.
             if (!drawing.Any(c => c.LoadsField(factor)) || !drawing.Any(c => c.LoadsField(show))
@@ -85,7 +85,7 @@ internal static class CreatureLevelMapCirclesFix
         _forestTexture = AccessTools.FieldRefAccess<Minimap, Texture2D>(forestTexture);
         _heightTexture = AccessTools.FieldRefAccess<Minimap, Texture2D>(heightTexture);
 
-        harmony.Patch(fileCheck, prefix: new HarmonyMethod(typeof(CreatureLevelMapCirclesFix),
+        harmony.Patch(postfix, prefix: new HarmonyMethod(typeof(CreatureLevelMapCirclesFix),
             nameof(PostfixPrefix)));
         harmony.Patch(draw, prefix: new HarmonyMethod(typeof(CreatureLevelMapCirclesFix),
             nameof(DrawPrefix)));

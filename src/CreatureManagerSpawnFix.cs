@@ -47,16 +47,16 @@ internal static class CreatureManagerSpawnFix
             if (creature == null) continue;
             MethodInfo add = AccessTools.DeclaredMethod(creature, "AddToSpawnSystem",
                 new[] { typeof(SpawnSystem) });
-            FieldInfo @class = AccessTools.DeclaredField(creature, "lastRegisteredSpawns");
-            if (add == null || !add.IsStatic || add.ReturnType != typeof(void) || @class == null
-                || !@class.IsStatic || @class.FieldType != typeof(List<SpawnSystem.SpawnData>))
+            FieldInfo lastField = AccessTools.DeclaredField(creature, "lastRegisteredSpawns");
+            if (add == null || !add.IsStatic || add.ReturnType != typeof(void) || lastField == null
+                || !lastField.IsStatic || lastField.FieldType != typeof(List<SpawnSystem.SpawnData>))
             {
                 skipped++;
                 log.LogInfo("Creature spawn lists: " + info.Metadata.Name
                     + "'s CreatureManager looks different; left alone.");
                 continue;
             }
-            Copy copy = new Copy { LastField = @class };
+            Copy copy = new Copy { LastField = lastField };
             Copies[creature] = copy;
             // Any setting change or reload of that mod marks its record stale.
             mod.Config.SettingChanged += (_, __) => copy.Dirty = true;
@@ -91,10 +91,10 @@ internal static class CreatureManagerSpawnFix
             return true;
         SpawnSystemList first = system.m_spawnLists[0];
         if (first != copy.List || first.m_spawners == null) return true;
-        List<SpawnSystem.SpawnData> names = copy.LastField.GetValue(null) as List<SpawnSystem.SpawnData>;
+        List<SpawnSystem.SpawnData> registered = copy.LastField.GetValue(null) as List<SpawnSystem.SpawnData>;
         // A different count of the mod's last registered entries means they were rebuilt, so the
         // call runs.
-        if (names == null || names.Count != copy.Entries.Count) return true;
+        if (registered == null || registered.Count != copy.Entries.Count) return true;
         int count = 0;
         foreach (SpawnSystem.SpawnData data in first.m_spawners)
             if (data != null && copy.Entries.Contains(data)) count++;
@@ -110,9 +110,9 @@ internal static class CreatureManagerSpawnFix
         Copy copy;
         if (!__state || __originalMethod == null
             || !Copies.TryGetValue(__originalMethod.DeclaringType, out copy)) return;
-        List<SpawnSystem.SpawnData> names = copy.LastField.GetValue(null) as List<SpawnSystem.SpawnData>;
+        List<SpawnSystem.SpawnData> registered = copy.LastField.GetValue(null) as List<SpawnSystem.SpawnData>;
         if (system == null || system.m_spawnLists == null || system.m_spawnLists.Count == 0
-            || names == null)
+            || registered == null)
         {
             // Nothing to record from, so the record stays stale and the next call runs in full.
             copy.Dirty = true;
@@ -120,7 +120,7 @@ internal static class CreatureManagerSpawnFix
         }
         copy.List = system.m_spawnLists[0];
         // Copied so later changes to the mod's list don't alter the record.
-        copy.Entries = new HashSet<SpawnSystem.SpawnData>(names);
+        copy.Entries = new HashSet<SpawnSystem.SpawnData>(registered);
         copy.Dirty = false;
     }
 

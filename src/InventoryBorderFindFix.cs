@@ -36,7 +36,7 @@ internal static class InventoryBorderFindFix
 
 		// Collect the patches other mods put on the grid's rebuild methods, plus the methods
 		// of their own types that those patches call. Patching happens only after collecting.
-		var owners = new HashSet<MethodInfo>();
+		var modMethods = new HashSet<MethodInfo>();
 		foreach (MethodInfo rebuild in rebuilds)
 		{
 			Patches info = Harmony.GetPatchInfo(rebuild);
@@ -44,18 +44,18 @@ internal static class InventoryBorderFindFix
 			// This plugin's own patches are left out by comparing Harmony ids.
 			foreach (Patch patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers))
 				if (patch.owner != harmony.Id && patch.PatchMethod != null)
-					owners.Add(patch.PatchMethod);
+					modMethods.Add(patch.PatchMethod);
 		}
 		// Iterates a snapshot because the set grows inside the loop. Only helpers one call deep,
 		// declared on the same type and having a body, are added.
-		foreach (MethodInfo m in owners.ToList())
+		foreach (MethodInfo m in modMethods.ToList())
 			foreach (MethodBase x in Calls(m))
 				if (x is MethodInfo y && y.DeclaringType == m.DeclaringType
-					&& y.GetMethodBody() != null) owners.Add(y);
+					&& y.GetMethodBody() != null) modMethods.Add(y);
 
 		var names = new SortedSet<string>();
 		var usages = 0;
-		foreach (MethodInfo m in owners)
+		foreach (MethodInfo m in modMethods)
 		{
 			// The number of call sites is used only for the log line.
 			int count = Calls(m).Count(c => c.Equals(FindChild));

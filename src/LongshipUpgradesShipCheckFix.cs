@@ -71,7 +71,7 @@ namespace ValPerfPatcher
 
             FieldInfo speedField = AccessTools.Field(typeof(Ship), "m_speed");
             MethodInfo isSailUp = AccessTools.Method(typeof(Ship), nameof(Ship.IsSailUp));
-            bool loadsControlled = false;
+            bool callsIsControlled = false;
             bool loadsMastRemoved = false;
             bool storesSpeed = false;
             bool hasIsSailUp = false;
@@ -79,7 +79,7 @@ namespace ValPerfPatcher
             {
                 if (instruction.Calls(isControlled))
                 {
-                    loadsControlled = true;
+                    callsIsControlled = true;
                 }
                 if (instruction.LoadsField(mastField))
                 {
@@ -96,7 +96,7 @@ namespace ValPerfPatcher
             }
             // With no IsControlledComponent call, the installed mod version already has the
             // behaviour this fix provides, so nothing is patched.
-            if (!loadsControlled)
+            if (!callsIsControlled)
             {
                 return "already done by Longship Upgrades " + Plugin.VersionOf(TargetGuid) +
                        " itself (it no longer checks the ship's name there)";
@@ -127,12 +127,12 @@ namespace ValPerfPatcher
             {
                 return false;
             }
-            ZNetView m_nview = ShipNview(__0);
-            if (m_nview == null || !m_nview.IsValid())
+            ZNetView nview = ShipNview(__0);
+            if (nview == null || !nview.IsValid())
             {
                 return false;
             }
-            ZDO zdo = m_nview.GetZDO();
+            ZDO zdo = nview.GetZDO();
             // The cheap prefab hash test runs first, so other ships never reach IsSailUp or the
             // ZDO lookup.
             if (zdo.GetPrefab() == _prefab && __0.IsSailUp() && zdo.GetBool(_mastRemoved))

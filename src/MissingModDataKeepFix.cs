@@ -39,8 +39,8 @@ internal static class MissingModDataKeepFix
             return "the game's location save has changed since this fix was written";
 
         MethodInfo create = AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateObject", new[] { typeof(ZDO) });
-        MethodInfo prefab = AccessTools.DeclaredMethod(typeof(ZNetScene), "GetPrefab", new[] { typeof(int) });
-        if (create == null || create.IsStatic || create.ReturnType != typeof(GameObject) || prefab?.ReturnType != typeof(GameObject))
+        MethodInfo getPrefab = AccessTools.DeclaredMethod(typeof(ZNetScene), "GetPrefab", new[] { typeof(int) });
+        if (create == null || create.IsStatic || create.ReturnType != typeof(GameObject) || getPrefab?.ReturnType != typeof(GameObject))
             return "the game's object loading has changed since this fix was written";
 
         harmony.Patch(load, prefix: new HarmonyMethod(typeof(MissingModDataKeepFix), nameof(LoadStart)),

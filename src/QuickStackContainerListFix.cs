@@ -16,7 +16,7 @@ namespace ValPerfPatcher
         /// </summary>
         public const string TargetGuid = "goldenrevolver.quick_stack_store";
 
-        private static FieldInfo _field;
+        private static FieldInfo _allContainers;
 
         public static string Apply(Harmony harmony)
         {
@@ -30,7 +30,7 @@ namespace ValPerfPatcher
             {
                 return "Quick Stack's container search has changed since this fix was written";
             }
-            _field = field;
+            _allContainers = field;
             harmony.Patch(method, prefix: new HarmonyMethod(typeof(QuickStackContainerListFix), nameof(Prefix)));
             return null;
         }
@@ -44,7 +44,7 @@ namespace ValPerfPatcher
         /// </summary>
         private static void Prefix()
         {
-            (_field.GetValue(null) as List<Container>)?.RemoveAll(Destroyed);
+            (_allContainers.GetValue(null) as List<Container>)?.RemoveAll(Destroyed);
         }
     }
 }

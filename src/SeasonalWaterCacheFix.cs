@@ -27,8 +27,8 @@ internal static class SeasonalWaterCacheFix
             "ValheimCommunityPatch.Patches.Performance.WaterVolumeMaterialCachePatch", false);
         // A static SetUp dictionary of the cache's type marks a ValheimCommunityPatch that handles
         // this itself.
-        FieldInfo baseline = Plugin.FieldOrNull(cache, "SetUp");
-        if (baseline != null && baseline.IsStatic && baseline.FieldType == typeof(System.Collections.Generic.Dictionary<WaterVolume, Material>))
+        FieldInfo setUp = Plugin.FieldOrNull(cache, "SetUp");
+        if (setUp != null && setUp.IsStatic && setUp.FieldType == typeof(System.Collections.Generic.Dictionary<WaterVolume, Material>))
             return "already done by ValheimCommunityPatch " + Plugin.VersionOf("MidnightsFX.ValheimCommunityPatch") +
                 " (it picks up the new water look itself and also redoes the water's depth and wind setup on it, for any season mod)";
 

@@ -241,10 +241,10 @@ internal static class SeasonalityFishUnderIceFix
         // no room under the ice here
         if (ZoneSystem.instance.GetGroundHeight(pos) > want - 0.2f) return;
         pos.y = want;
-        var basic = _charBody(__instance);
+        var body = _charBody(__instance);
         // The rigidbody is moved too and its velocity zeroed, so physics does not carry it back
         // out.
-        if (basic != null) { basic.position = pos; basic.linearVelocity = Vector3.zero; }
+        if (body != null) { body.position = pos; body.linearVelocity = Vector3.zero; }
         __instance.transform.position = pos;
     }
 
@@ -324,9 +324,9 @@ internal static class SeasonalityFishUnderIceFix
         // LookRotation cannot use a zero vector.
         var rot = dir.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(dir) : Quaternion.identity;
 
-        var basic = _fishBody(__instance);
+        var body = _fishBody(__instance);
         // Rigidbody and transform are set to the same pose, with all motion stopped.
-        if (basic != null) { basic.position = pos; basic.rotation = rot; basic.linearVelocity = Vector3.zero; basic.angularVelocity = Vector3.zero; }
+        if (body != null) { body.position = pos; body.rotation = rot; body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
         __instance.transform.SetPositionAndRotation(pos, rot);
 
         // stop any jump and have a new waypoint picked

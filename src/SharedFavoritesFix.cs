@@ -141,9 +141,9 @@ namespace ValPerfPatcher
                     // constructor patch. They are joined here, with their keys as character ids.
                     if (f.FieldType != typeof(Dictionary<,>).MakeGenericType(typeof(long), type)) continue;
                     // only ever Dictionary<long, T>, by the field's type
-                    var lists = f.GetValue(null) as IDictionary;
-                    if (lists == null) continue;
-                    foreach (DictionaryEntry e in lists) Join(e.Value, (long)e.Key);
+                    var instances = f.GetValue(null) as IDictionary;
+                    if (instances == null) continue;
+                    foreach (DictionaryEntry e in instances) Join(e.Value, (long)e.Key);
                 }
             }
             log.LogInfo("Shared favourites: " + string.Join(", ", Kinds.Values.Select(k => k.Mod).OrderBy(n => n)) + " now use the same favourites.");
@@ -170,10 +170,10 @@ namespace ValPerfPatcher
             // reset) assigns either of them: joined into another's, a set is edited in
             // place whenever this player's favouriting changes - reassigned anywhere
             // else, what the mod sees and what is shared stop being the same.
-            var join     = type.GetConstructors(BindingFlags.DeclaredOnly | BindingFlags.Instance
+            var constructors = type.GetConstructors(BindingFlags.DeclaredOnly | BindingFlags.Instance
                 | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (var m in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Cast<MethodBase>().Concat(join))
+                .Cast<MethodBase>().Concat(constructors))
             {
                 // Abstract and extern methods have no body to read.
                 if (m.GetMethodBody() == null) continue;
