@@ -65,7 +65,7 @@ internal static class TranslationLoadFix
         __state = null;
         if (__instance == null || file == null || language == null)
             return true;
-        var own = _translations.Invoke(__instance);
+        var own = _translations(__instance);
         if (own == null)
             return true;
         // The key pairs the asset's instance id with the language, so one file read in two
@@ -85,7 +85,7 @@ internal static class TranslationLoadFix
         __state = own;
         // The read then writes only into this fresh dictionary, so the postfix can tell exactly
         // which words came from this file and remember them apart from words already held.
-        _translations.Invoke(__instance) = new Dictionary<string, string>();
+        _translations(__instance) = new Dictionary<string, string>();
         return true;
     }
 
@@ -94,17 +94,17 @@ internal static class TranslationLoadFix
     {
         if (__state == null)
             return;
-        var worked = Restore(__instance, __state);
+        var words = Restore(__instance, __state);
         // Only a successful read is remembered.
-        if (__result && worked != null)
-            FileWords[new KeyValuePair<int, string>(file.GetInstanceID(), language)] = worked;
+        if (__result && words != null)
+            FileWords[new KeyValuePair<int, string>(file.GetInstanceID(), language)] = words;
     }
 
     private static void CsvFinalizer(Localization __instance, Exception __exception,
         Dictionary<string, string> __state)
     {
         // When LoadCSV throws, the postfix does not run, so the instance's own dictionary is put back here.
-        if (__exception != null && __state != null && __instance != null && _translations.Invoke(__instance) != __state)
+        if (__exception != null && __state != null && __instance != null && _translations(__instance) != __state)
         {
             // The return value is dropped: a read that threw is never remembered, but the instance
             // keeps whatever it had already written.
@@ -115,15 +115,15 @@ internal static class TranslationLoadFix
     // Puts back the dictionary a prefix found, and copies into it whatever LoadCSV wrote into the fresh one.
     private static Dictionary<string, string> Restore(Localization localization, Dictionary<string, string> own)
     {
-        var worked = _translations.Invoke(localization);
-        _translations.Invoke(localization) = own;
+        var fresh = _translations(localization);
+        _translations(localization) = own;
         // Null or the same dictionary means something else swapped the field during the read;
         // there is nothing separate to copy, so nothing is remembered.
-        if (worked == null || worked == own)
+        if (fresh == null || fresh == own)
             return null;
-        foreach (var word in worked)
+        foreach (var word in fresh)
             own[word.Key] = word.Value;
-        return worked;
+        return fresh;
     }
 
     public static string ApplyLocalizationManagers(Harmony harmony, ManualLogSource log)
@@ -244,8 +244,8 @@ internal static class TranslationLoadFix
             languages.Add(localization, language);
             // ToList takes a snapshot, so UpdatePlaceholderText may change the words dictionary
             // without breaking the loop.
-            foreach (var text in words.Keys.ToList())
-                copy.UpdatePlaceholderText(localization, text);
+            foreach (var key in words.Keys.ToList())
+                copy.UpdatePlaceholderText(localization, key);
             return false;
         }
         catch (Exception ex)
