@@ -157,8 +157,8 @@ public static class SaveTiming
         _harmony = new Harmony(HarmonyId);
         // Start runs before lower-priority prefixes and Stop after higher-priority postfixes, so
         // the timing includes most other patches on the same step.
-        var start = new HarmonyMethod(typeof(SaveTiming), nameof(Start)) { priority = 800 };
-        var stop = new HarmonyMethod(typeof(SaveTiming), nameof(Stop)) { priority = 0 };
+        var start = new HarmonyMethod(typeof(SaveTiming), nameof(Start)) { priority = Priority.First };
+        var stop = new HarmonyMethod(typeof(SaveTiming), nameof(Stop)) { priority = Priority.Last };
         _missing = new List<string>();
         foreach (var step in Steps)
         {
